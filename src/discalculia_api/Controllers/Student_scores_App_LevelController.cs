@@ -2,6 +2,7 @@ using discalculia_api.Models;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data.SqlClient;
 using System.Net.Http;
 using System.Web.Http;
@@ -15,8 +16,7 @@ namespace discalculia_api.Controllers
 
         public Student_scores_App_LevelController()
         {
-            this.conString = "Data Source=db-server.example;Initial Catalog=Alunos_Discalculia;" +
-                "Persist Security Info=True;User ID=SA;Password=<password>";
+            this.conString = ConfigurationManager.ConnectionStrings["Alunos_Discalculia"].ConnectionString;
             this.conn = new SqlConnection(conString);
         }
 

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="discalculia_api.WebApiApplication" Language="C#" %>
