@@ -177,11 +177,12 @@ namespace SqlServer
                 return;
             }
             r.ReadUInt16();
-            List<string> names = new List<string>();
-            List<object> values = new List<object>();
-            while (r.BaseStream.Position < message.Length)
+            // @stmt and @params come first, by position; the statement's own parameters follow
+            string sql = null;
+            Dictionary<string, object> parameters = new Dictionary<string, object>();
+            for (int i = 0; r.BaseStream.Position < message.Length; i++)
             {
-                names.Add(Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2)));
+                string name = Encoding.Unicode.GetString(r.ReadBytes(r.ReadByte() * 2));
                 r.ReadByte();
                 byte type = r.ReadByte();
                 if (type != 0xE7)
@@ -192,14 +193,17 @@ namespace SqlServer
                 r.ReadUInt16();
                 r.ReadBytes(5);
                 ushort length = r.ReadUInt16();
-                values.Add(length == 0xFFFF ? (object)DBNull.Value : Encoding.Unicode.GetString(r.ReadBytes(length)));
+                object value = length == 0xFFFF ? (object)DBNull.Value : Encoding.Unicode.GetString(r.ReadBytes(length));
+                if (i == 0)
+                {
+                    sql = (string)value;
+                }
+                else if (i > 1)
+                {
+                    parameters[name] = value;
+                }
             }
-            Dictionary<string, object> parameters = new Dictionary<string, object>();
-            for (int i = 2; i < names.Count; i++)
-            {
-                parameters[names[i]] = values[i];
-            }
-            Execute(w, (string)values[0], parameters);
+            Execute(w, sql, parameters);
         }
 
         private static void Execute(BinaryWriter w, string sql, Dictionary<string, object> parameters)
