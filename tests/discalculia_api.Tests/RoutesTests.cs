@@ -109,6 +109,7 @@ namespace discalculia_api.Tests
         {
             PutStudent("Eva", "5A");
             Assert.Equal("true", PutLevelScore("Eva", 1, "2026-12-02"));
+            Assert.Equal("InternalServerError", PutLevelScore("Eva", 1, "2026-12-02"));
             Assert.Equal("false", PutLevelScore("Nobody", 1, "2026-12-02"));
             Assert.Equal("false", PutLevelScore("Eva", 3, "2026-12-02"));
         }
@@ -137,6 +138,7 @@ namespace discalculia_api.Tests
             PutStudent("Sara", "5A");
             PutLevelScore("Sara", 1, "2026-12-04");
             Assert.Equal("true", PutTaskScore("Sara", 1, "2026-12-04"));
+            Assert.Equal("InternalServerError", PutTaskScore("Sara", 1, "2026-12-04"));
             Assert.Equal("false", PutTaskScore("Sara", 9, "2026-12-04"));
             Assert.Equal("false", PutTaskScore("Sara", 1, "2026-12-05"));
         }

@@ -152,9 +152,14 @@ namespace discalculia_api.Controllers
                 cmd.Parameters.AddWithValue("@age", age);
                 cmd.Parameters.AddWithValue("@gender", student.gender ?? "");
                 cmd.Parameters.AddWithValue("@classID", student.Class_classID ?? "");
-                cmd.ExecuteNonQuery();
-
-                this.conn.Close();
+                try
+                {
+                    cmd.ExecuteNonQuery();
+                }
+                finally
+                {
+                    this.conn.Close();
+                }
 
                 return Ok(true);
             }

@@ -348,9 +348,14 @@ namespace discalculia_api.Controllers
                 cmd.Parameters.AddWithValue("@date", score_level.score_date ?? "");
                 cmd.Parameters.AddWithValue("@score", nota_nivel);
                 cmd.Parameters.AddWithValue("@time", tempo_nivel);
-                cmd.ExecuteNonQuery();
-
-                this.conn.Close();
+                try
+                {
+                    cmd.ExecuteNonQuery();
+                }
+                finally
+                {
+                    this.conn.Close();
+                }
 
                 return Ok(true);
             }

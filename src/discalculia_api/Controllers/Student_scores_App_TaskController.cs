@@ -458,9 +458,14 @@ namespace discalculia_api.Controllers
                 cmd.Parameters.AddWithValue("@date", score_task.Student_scores_App_Level_score_date ?? "");
                 cmd.Parameters.AddWithValue("@score", nota_tarefa);
                 cmd.Parameters.AddWithValue("@time", tempo_tarefa);
-                cmd.ExecuteNonQuery();
-
-                this.conn.Close();
+                try
+                {
+                    cmd.ExecuteNonQuery();
+                }
+                finally
+                {
+                    this.conn.Close();
+                }
 
                 return Ok(true);
             }
