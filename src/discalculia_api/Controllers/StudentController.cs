@@ -88,17 +88,10 @@ namespace discalculia_api.Controllers
             SqlDataReader sqlreader = cmd.ExecuteReader();
             while (sqlreader.Read())
             {
-                string studentId = "";
-
                 string studNa = "" + sqlreader["name"];
                 string studNum = "" + sqlreader["number"];
 
-                studentId = studentId + studNa;
-
-                studentId = studentId + ",";
-
-                studentId = studentId + studNum;
-                studentList.Add(studentId);
+                studentList.Add(studNa + "," + studNum);
             }
             this.conn.Close();
             return studentList;
